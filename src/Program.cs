@@ -104,7 +104,6 @@ namespace AutoDisconnect
             }
             
             string name = string.Empty;
-            int wowee = 0;
             for (int i = 0; i < dbcount; i++)
             {
                 lock (door)
@@ -113,7 +112,7 @@ namespace AutoDisconnect
                     conn.Disconnect();
                     results.Add("M " + name);
                     Thread.Sleep(SleepTime);
-                    wowee = server.Databases[i].Tables.Count;
+                    _ = server.Databases[i].Tables.Count;
                 }
             }
 
