@@ -46,7 +46,7 @@ namespace AutoDisconnect
                     conn.Disconnect();
                 }
                 Thread.Sleep(SleepTime);
-                // Each thread lists tables for just one database: thread 205 with 10 databases
+                // Each thread lists tables for just one database: thread 105 with 10 databases
                 // takes index 5. A zero database count throws here, but the loop never runs then.
                 if (indx == thdId % dbcount)
                 {
